@@ -1,0 +1,79 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Bravibex.App.ViewModels;
+
+namespace Bravibex.App.Views;
+
+/// <summary>
+/// The Costs profitability report: filter chips + scope toggle, headline KPIs, and the
+/// per-product breakdown.
+/// </summary>
+public partial class CostsView : UserControl
+{
+    public CostsView()
+    {
+        InitializeComponent();
+    }
+
+    /// <summary>Row template for the per-product breakdown.</summary>
+    public IDataTemplate ProductRowTemplate => new FuncDataTemplate<object>((_, _) => BuildProductRow());
+
+    /// <summary>
+    /// Builds one breakdown row in code; columns must stay in step with any header grid using the
+    /// same widths, 120,*,90,90,110,90, where only the name column stretches.
+    /// </summary>
+    private Control BuildProductRow()
+    {
+        var row = new Border
+        {
+            BorderThickness = new Thickness(0, 0, 0, 1),
+        };
+        // A missing BorderBrush resource leaves the bottom divider unbrushed rather than failing.
+        if (this.TryFindResource("BorderBrush", out var borderBrush) && borderBrush is IBrush brush)
+            row.BorderBrush = brush;
+
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions("120,*,90,90,110,90"),
+            Margin = new Thickness(0, 9, 0, 9),
+        };
+        row.Child = grid;
+
+        // Code and profit take TextBrush and full size; the middle figures stay dim and smaller so
+        // the result stands out.
+        AddCell(grid, 0, "ProductCode", 12, rightAligned: false, textBrush: true);
+        AddCell(grid, 1, "ProductName", 12, rightAligned: false, textBrush: false, "dim");
+        AddCell(grid, 2, "UnitsText", 11.5, rightAligned: true, textBrush: false, "mono", "dim");
+        AddCell(grid, 3, "RevenueText", 11.5, rightAligned: true, textBrush: false, "mono", "dim");
+        AddCell(grid, 4, "CostText", 11.5, rightAligned: true, textBrush: false, "mono", "dim");
+        AddCell(grid, 5, "ProfitText", 12, rightAligned: true, textBrush: true, "mono");
+
+        return row;
+    }
+
+    /// <summary>
+    /// Bindings are by path name against each row's data context, so a renamed view-model property
+    /// shows blank text with no compile error.
+    /// </summary>
+    private void AddCell(Grid grid, int column, string path, double fontSize, bool rightAligned, bool textBrush, params string[] classes)
+    {
+        var cell = new TextBlock();
+        grid.Children.Add(cell);
+        Grid.SetColumn(cell, column);
+        cell.Bind(TextBlock.TextProperty, new Binding(path));
+        foreach (var cls in classes)
+            cell.Classes.Add(cls);
+        cell.FontSize = fontSize;
+        if (rightAligned)
+            cell.HorizontalAlignment = HorizontalAlignment.Right;
+        // Without a TextBrush resource the cell keeps the foreground from its classes or inherited
+        // style.
+        if (textBrush && this.TryFindResource("TextBrush", out var foreground) && foreground is IBrush brush)
+            cell.Foreground = brush;
+    }
+}

@@ -1,0 +1,77 @@
+using System;
+using System.Linq;
+using Avalonia.Collections;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Input;
+using Bravibex.App.ViewModels;
+using Bravibex.Domain;
+
+namespace Bravibex.App.Views;
+
+/// <summary>
+/// One pulse line: timestamp, status dot, request and body, in a mono meta
+/// column followed by the content, separated from the next line by a bottom border.
+/// </summary>
+public partial class PulseView : UserControl
+{
+    /// <summary>
+    /// Bindings have no source and resolve against the DataContext. nameof ties each path to a
+    /// PulseCard property, so renaming one updates the path.
+    /// </summary>
+    public PulseView()
+    {
+        // Brushes are looked up once, before the view joins a visual tree, so only its own and
+        // application resources can match, and later changes to them are not picked up. A missing
+        // key or a non-brush value leaves the property null.
+        Content = new Border {
+            BorderBrush = this.FindResource("BorderBrush") as Avalonia.Media.IBrush,
+            BorderThickness = new Avalonia.Thickness(0, 0, 0, 1),
+            Child = new Grid {
+                ColumnDefinitions = new ColumnDefinitions {
+                    new ColumnDefinition(new Avalonia.Controls.GridLength(48)),     // timestamp
+                    new ColumnDefinition(Avalonia.Controls.GridLength.Auto),         // indicator
+                    new ColumnDefinition(Avalonia.Controls.GridLength.Star),         // content
+                },
+                Margin = new Avalonia.Thickness(0, 11, 0, 11),
+                Children = {
+                    new TextBlock {
+                        // The first column is fixed at 48, so dots and content line up across rows
+                        // whatever the timestamp length.
+                        [Grid.ColumnProperty] = 0, FontSize = 11,
+                        Classes = { "mono", "faint" },
+                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(PulseCard.Timestamp)),
+                        VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top,
+                    },
+                    // ● indicator
+                    new Avalonia.Controls.Shapes.Ellipse {
+                        [Grid.ColumnProperty] = 1, Width = 9, Height = 9,
+                        Margin = new Avalonia.Thickness(0, 5, 13, 0),
+                        VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top,
+                        [!Avalonia.Controls.Shapes.Shape.FillProperty] =
+                            new Avalonia.Data.Binding(nameof(PulseCard.IndicatorBrush))
+                                { Converter = Converters.ResourceLookupConverter.Instance },
+                    },
+                    new StackPanel {
+                        [Grid.ColumnProperty] = 2,
+                        Children = {
+                            new TextBlock {
+                                // The request stays on one line, while the body wraps within the
+                                // Star column's remaining width.
+                                FontSize = 12.5, FontWeight = Avalonia.Media.FontWeight.SemiBold,
+                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(PulseCard.Request)),
+                                Foreground = this.FindResource("TextBrush") as Avalonia.Media.IBrush,
+                            },
+                            new TextBlock {
+                                FontSize = 11.5, TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(PulseCard.Body)),
+                                Foreground = this.FindResource("TextDimBrush") as Avalonia.Media.IBrush,
+                                Margin = new Avalonia.Thickness(0, 2, 0, 0),
+                            },
+                        },
+                    },
+                },
+            },
+        };
+    }
+}

@@ -1,0 +1,15 @@
+using Avalonia.Controls;
+
+namespace Bravibex.App.Views;
+
+public partial class WorkView : UserControl
+{
+    /// <summary>
+    /// Builds the placeholder screen; its title binds by name at runtime because compiled bindings
+    /// are off.
+    /// </summary>
+    public WorkView()
+    {
+        InitializeComponent();
+    }
+}
