@@ -149,7 +149,7 @@ sealed class ClaudeSession(string folder, Guid id, string project, string model,
         1 or 5 => ("Bash", new { command = "npm test" }, turn % 3 == 2),
         2 or 4 => ("Edit", new { file_path = _cwd + "/src/checkout.ts", old_string = "a", new_string = "b" }, false),
         3 => ("mcp__github__search_issues", new { query = "checkout" }, false),
-        _ => turn % 2 == 0
+        _ => random.Next(2) == 0
             ? ("Skill", new { skill = "pdf" }, false)
             : ("Task", new { subagent_type = "Explore", description = "Find the checkout code" }, false),
     };
@@ -208,12 +208,9 @@ sealed class CodexSession
         _output += 600 + _random.Next(900);
         object Tokens() => new
         {
-            info = new
-            {
-                total_token_usage = new { input_tokens = _input, cached_input_tokens = _cached, output_tokens = _output, reasoning_output_tokens = _output / 3, total_tokens = _input + _output },
-                last_token_usage = new { input_tokens = 30_000 + 6_000 * turn, cached_input_tokens = 0, output_tokens = 0, reasoning_output_tokens = 0, total_tokens = 0 },
-                model_context_window = 272_000,
-            },
+            total_token_usage = new { input_tokens = _input, cached_input_tokens = _cached, output_tokens = _output, reasoning_output_tokens = _output / 3, total_tokens = _input + _output },
+            last_token_usage = new { input_tokens = 30_000 + 6_000 * turn, cached_input_tokens = 0, output_tokens = 0, reasoning_output_tokens = 0, total_tokens = 0 },
+            model_context_window = 272_000,
         };
         Line("event_msg", new { type = "token_count", info = Tokens() });
         // The same totals are often written twice.

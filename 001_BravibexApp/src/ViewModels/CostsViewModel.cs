@@ -89,7 +89,7 @@ public sealed partial class CostsViewModel : PageViewModelBase, IDisposable
             "costs",
             "Costs",
             "Estimated spend over time: pick a period to scope the whole page",
-            showIdentityHeader: false)
+            showBackToInsights: false)
     {
         // The sources are copied to a list once, so the enumerable is not re-enumerated on every
         // refresh.
@@ -298,28 +298,28 @@ public sealed partial class CostsViewModel : PageViewModelBase, IDisposable
                     "…",
                     null,
                     "loading",
-                    DeckStat: true),
+                    DeltaUp: true),
                 new KpiCard(
                     "IconCalendar",
                     "Avg / active day",
                     "…",
                     null,
                     "across active days",
-                    DeckStat: true),
+                    DeltaUp: true),
                 new KpiCard(
                     "IconTrendUp",
                     "Busiest day",
                     "…",
                     null,
                     "single busiest day",
-                    DeckStat: true),
+                    DeltaUp: true),
                 new KpiCard(
                     "IconLayers",
                     "Top model",
                     "…",
                     null,
                     "share of spend",
-                    DeckStat: true),
+                    DeltaUp: true),
             ];
         }
 
@@ -340,14 +340,14 @@ public sealed partial class CostsViewModel : PageViewModelBase, IDisposable
                 Usd(total),
                 null,
                 rangeLabel,
-                DeckStat: true),
+                DeltaUp: true),
             new KpiCard(
                 "IconCalendar",
                 "Avg / active day",
                 Usd(avgPerActiveDay),
                 null,
                 overview.ActiveDays.ToString(_inv) + " active days",
-                DeckStat: true),
+                DeltaUp: true),
             new KpiCard(
                 "IconTrendUp",
                 "Busiest day",
@@ -356,14 +356,14 @@ public sealed partial class CostsViewModel : PageViewModelBase, IDisposable
                 overview.BusiestDay is { } busiestDay
                     ? busiestDay.ToString("MMM d", _inv)
                     : "n/a",
-                DeckStat: true),
+                DeltaUp: true),
             new KpiCard(
                 "IconLayers",
                 "Top model",
                 topModel?.Name ?? "n/a",
                 null,
                 Pct(topShare) + " of spend",
-                DeckStat: true),
+                DeltaUp: true),
         ];
     }
 

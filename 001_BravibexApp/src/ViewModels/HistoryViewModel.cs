@@ -10,7 +10,7 @@ public sealed class HistoryViewModel : PageViewModelBase
             "history",
             "History & Recall",
             "Search your full archive, including sessions Claude Code already deleted",
-            showRangeSelector: true)
+            showBackToInsights: true)
     {
         // Nothing is fetched during construction, so the first load is marked complete
         // immediately.

@@ -11,7 +11,7 @@ public sealed class InsightsViewModel : PageViewModelBase
             "insights",
             "Insights",
             "Everything at a glance: computed across your full 187-day history, not just 30 days",
-            showRangeSelector: false)
+            showBackToInsights: false)
     {
         // As on History, the constructor loads nothing, so the first load is marked complete
         // straight away.

@@ -12,7 +12,7 @@ public abstract class PageViewModelBase : ViewModelBase
     private readonly TaskCompletionSource _firstLoadCompleted =
         new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-    protected PageViewModelBase(string navKey, string title, string subtitle, bool showBackToInsights)
+    protected PageViewModelBase(string navKey, string title, string subtitle, bool showBackToInsights = false)
     {
         NavKey = navKey;
         Title = title;

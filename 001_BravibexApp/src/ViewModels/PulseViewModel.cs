@@ -78,7 +78,7 @@ public sealed partial class PulseViewModel : PageViewModelBase, IDisposable
 
     public PulseViewModel(IEnumerable<IPulseSource> sources, ILogger<PulseViewModel> logger)
         : base("pulse", "Pulse",
-            "What's happening right now: active sessions, context health, and a live feed", needsHold: false)
+            "What's happening right now: active sessions, context health, and a live feed", showBackToInsights: false)
     {
         _sources = sources.ToList();
         _logger = logger;

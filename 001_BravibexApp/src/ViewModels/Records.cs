@@ -9,7 +9,7 @@ public sealed record KpiCard(
     string Value,           // "2d 18h"
     string? Unit,           // "por pedido" or null
     string? Delta,          // "↓ 12% vs mes previo"
-    bool DeltaUp)
+    bool DeltaUp = false)
 {
     /// <summary>
     /// Only null counts as no unit; an empty or blank Unit string still makes this true, so the

@@ -9,8 +9,8 @@ public sealed record RhythmKpi(
     string Delta,
     bool DeltaUp,
     IReadOnlyList<SparkBar> Trend,
-    string Hint,
-    string Info)
+    string Hint = "",
+    string Info = "")
 {
     /// <summary>True when the card has a delta to show.</summary>
     public bool HasDelta => Delta.Length > 0;

@@ -223,17 +223,17 @@ public sealed partial class RhythmViewModel : PageViewModelBase, IDisposable
         [
             new RhythmKpi("Active time", Hours(focus.Current), "hands-on", focusDelta, focusUp,
                 Spark(o.FocusTrend, Hours),
-                note: string.Empty,
-                tooltip: "Time you were actually working with Claude Code: the active back-and-forth, not lunch breaks or overnight gaps."),
+                Hint: string.Empty,
+                Info: "Time you were actually working with Claude Code: the active back-and-forth, not lunch breaks or overnight gaps."),
             new RhythmKpi("Iteration cadence", Mins(cadence.Current), "between turns", cadenceDelta, cadenceUp,
                 Spark(o.CadenceTrend, Mins),
-                tooltip: "How fast your back-and-forth goes: the typical minutes between your messages. Lower is snappier."),
+                Info: "How fast your back-and-forth goes: the typical minutes between your messages. Lower is snappier."),
             new RhythmKpi("Course-corrections", corrections.Current.ToString("0.0", _inv), "per session", corrDelta, corrUp,
                 Spark(o.CorrectionsTrend, v => v.ToString("0.0", _inv)),
-                note: "fewer is better",
-                tooltip: "How often per session you interrupted or redirected Claude. Fewer means it needed less steering."),
+                Hint: "fewer is better",
+                Info: "How often per session you interrupted or redirected Claude. Fewer means it needed less steering."),
             new RhythmKpi("Tool reliability", Pct01(reliability.Current), "calls clean", relDelta, relUp,
-                Spark(o.ReliabilityTrend, Pct01), tooltip: "The share of tool calls (Bash, edits, searches…) that finished without an error. Higher is better."),
+                Spark(o.ReliabilityTrend, Pct01), Info: "The share of tool calls (Bash, edits, searches…) that finished without an error. Higher is better."),
         ];
     }
 
@@ -312,8 +312,8 @@ public sealed partial class RhythmViewModel : PageViewModelBase, IDisposable
         var max = histogram.Count > 0 ? histogram.Max() : 0;
         return histogram.Select((c, i) => new RhythmHistogramBar(
             max > 0 ? (double)c / max : 0,
-            highlighted: i >= 5, // the 2–3h and 3h+ buckets
-            tooltip: BucketLabel(i) + " · " + c.ToString("N0", _inv) + " sessions")).ToList();
+            IsLong: i >= 5, // the 2–3h and 3h+ buckets
+            Tip: BucketLabel(i) + " · " + c.ToString("N0", _inv) + " sessions")).ToList();
     }
 
     static IReadOnlyList<FrictionRow> BuildFriction(RhythmOverview o)

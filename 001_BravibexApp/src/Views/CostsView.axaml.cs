@@ -46,12 +46,12 @@ public partial class CostsView : UserControl
 
         // Code and profit take TextBrush and full size; the middle figures stay dim and smaller so
         // the result stands out.
-        AddCell(grid, 0, "ProductCode", 12, rightAligned: false, textBrush: true);
-        AddCell(grid, 1, "ProductName", 12, rightAligned: false, textBrush: false, "dim");
-        AddCell(grid, 2, "UnitsText", 11.5, rightAligned: true, textBrush: false, "mono", "dim");
-        AddCell(grid, 3, "RevenueText", 11.5, rightAligned: true, textBrush: false, "mono", "dim");
-        AddCell(grid, 4, "CostText", 11.5, rightAligned: true, textBrush: false, "mono", "dim");
-        AddCell(grid, 5, "ProfitText", 12, rightAligned: true, textBrush: true, "mono");
+        AddCell(grid, 0, "Date", 12, rightAligned: false, textBrush: true);
+        AddCell(grid, 1, "Models", 12, rightAligned: false, textBrush: false, "dim");
+        AddCell(grid, 2, "Input", 11.5, rightAligned: true, textBrush: false, "mono", "dim");
+        AddCell(grid, 3, "Output", 11.5, rightAligned: true, textBrush: false, "mono", "dim");
+        AddCell(grid, 4, "Cache", 11.5, rightAligned: true, textBrush: false, "mono", "dim");
+        AddCell(grid, 5, "Total", 12, rightAligned: true, textBrush: true, "mono");
 
         return row;
     }

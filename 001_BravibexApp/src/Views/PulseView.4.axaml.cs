@@ -40,8 +40,8 @@ public partial class PulseView : UserControl
             Height = 7,
             VerticalAlignment = VerticalAlignment.Center
         };
-        // The converter turns the item's Tone resource key into the dot's brush.
-        dot.Bind(Shape.FillProperty, new Binding("Tone") { Converter = ResourceBrushConverter });
+        // The converter turns the item's DotBrushKey resource key into the dot's brush.
+        dot.Bind(Shape.FillProperty, new Binding("DotBrushKey") { Converter = ResourceBrushConverter });
 
         var label = new TextBlock();
         label.Bind(TextBlock.TextProperty, new Binding("Label"));

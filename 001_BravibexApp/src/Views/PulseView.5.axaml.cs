@@ -3,6 +3,7 @@ using System.Linq;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Bravibex.App.ViewModels;
 using Bravibex.Domain;
@@ -15,16 +16,18 @@ namespace Bravibex.App.Views;
 /// </summary>
 public partial class PulseView : UserControl
 {
+    /// <summary>The feed's item template: one line built per item.</summary>
+    public IDataTemplate FeedLineTemplate => new FuncDataTemplate<object>((_, _) => BuildFeedLine());
+
     /// <summary>
     /// Bindings have no source and resolve against the DataContext. nameof ties each path to a
-    /// PulseCard property, so renaming one updates the path.
+    /// FeedEvent property, so renaming one updates the path.
     /// </summary>
-    public PulseView()
+    private Control BuildFeedLine()
     {
-        // Brushes are looked up once, before the view joins a visual tree, so only its own and
-        // application resources can match, and later changes to them are not picked up. A missing
-        // key or a non-brush value leaves the property null.
-        Content = new Border {
+        // Brushes are looked up once, when the line is built, so later changes to them are not
+        // picked up. A missing key or a non-brush value leaves the property null.
+        return new Border {
             BorderBrush = this.FindResource("BorderBrush") as Avalonia.Media.IBrush,
             BorderThickness = new Avalonia.Thickness(0, 0, 0, 1),
             Child = new Grid {
@@ -40,7 +43,7 @@ public partial class PulseView : UserControl
                         // whatever the timestamp length.
                         [Grid.ColumnProperty] = 0, FontSize = 11,
                         Classes = { "mono", "faint" },
-                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(PulseCard.Timestamp)),
+                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(FeedEvent.Time)),
                         VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top,
                     },
                     // ● indicator
@@ -49,22 +52,22 @@ public partial class PulseView : UserControl
                         Margin = new Avalonia.Thickness(0, 5, 13, 0),
                         VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top,
                         [!Avalonia.Controls.Shapes.Shape.FillProperty] =
-                            new Avalonia.Data.Binding(nameof(PulseCard.IndicatorBrush))
+                            new Avalonia.Data.Binding(nameof(FeedEvent.DotBrushKey))
                                 { Converter = Converters.ResourceLookupConverter.Instance },
                     },
                     new StackPanel {
                         [Grid.ColumnProperty] = 2,
                         Children = {
                             new TextBlock {
-                                // The request stays on one line, while the body wraps within the
+                                // The title stays on one line, while the body wraps within the
                                 // Star column's remaining width.
                                 FontSize = 12.5, FontWeight = Avalonia.Media.FontWeight.SemiBold,
-                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(PulseCard.Request)),
+                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(FeedEvent.Title)),
                                 Foreground = this.FindResource("TextBrush") as Avalonia.Media.IBrush,
                             },
                             new TextBlock {
                                 FontSize = 11.5, TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(PulseCard.Body)),
+                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(FeedEvent.Description)),
                                 Foreground = this.FindResource("TextDimBrush") as Avalonia.Media.IBrush,
                                 Margin = new Avalonia.Thickness(0, 2, 0, 0),
                             },

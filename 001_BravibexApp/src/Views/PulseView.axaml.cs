@@ -11,5 +11,13 @@ public partial class PulseView : UserControl
     {
         // Must run first; named controls stay null until the markup loads.
         InitializeComponent();
+        // The session grid, the chip lists and the feed use the templates built in code.
+        SessionGrid.ItemTemplate = SessionCardTemplate;
+        foreach (var chips in new[] { SpendChipList, LeanChipList, HealthChipList })
+        {
+            chips.ItemsPanel = CreateChipPanelTemplate();
+            chips.ItemTemplate = CreateChipTemplate(8);
+        }
+        FeedList.ItemTemplate = FeedLineTemplate;
     }
 }

@@ -14,8 +14,6 @@ namespace Bravibex.App.Views;
 /// tag, the estimated session cost and a bar whose width follows the session's fraction.</summary>
 public partial class PulseView : UserControl
 {
-    public PulseView() => AvaloniaXamlLoader.Load(this);
-
     /// <summary>Template that renders one session as a clickable card.</summary>
     public IDataTemplate SessionCardTemplate => new FuncDataTemplate<object>((_, _) => BuildSessionCard());
 
@@ -31,8 +29,8 @@ public partial class PulseView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(dot, 0);
-        dot.BindClass("live", new Binding("IsLive"), null!);
-        dot.Bind(Shape.FillProperty, new Binding("StatusBrushKey") { Converter = ResourceLookupConverter.Instance });
+        dot.BindClass("live", new Binding("IsBusy"), null!);
+        dot.Bind(Shape.FillProperty, new Binding("DotBrushKey") { Converter = ResourceLookupConverter.Instance });
 
         var badgeText = new TextBlock
         {
@@ -40,7 +38,7 @@ public partial class PulseView : UserControl
             FontWeight = FontWeight.SemiBold,
             Foreground = Resource("BgBrush") as IBrush,
         };
-        badgeText.Bind(TextBlock.TextProperty, new Binding("KindLabel"));
+        badgeText.Bind(TextBlock.TextProperty, new Binding("SourceLabel"));
 
         var badge = new Border
         {
@@ -49,7 +47,7 @@ public partial class PulseView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Child = badgeText,
         };
-        badge.Bind(Border.BackgroundProperty, new Binding("KindBrushKey") { Converter = ResourceLookupConverter.Instance });
+        badge.Bind(Border.BackgroundProperty, new Binding("SourceBrushKey") { Converter = ResourceLookupConverter.Instance });
 
         var title = new TextBlock
         {
@@ -58,7 +56,7 @@ public partial class PulseView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Foreground = Resource("TextBrush") as IBrush,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("SessionTitle"));
 
         var subtitle = new TextBlock
         {
@@ -66,7 +64,7 @@ public partial class PulseView : UserControl
             FontSize = 11,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Project"));
 
         var info = new StackPanel
         {
@@ -96,8 +94,8 @@ public partial class PulseView : UserControl
         Grid.SetColumn(tag, 2);
         // The three classes are bound independently. If more than one flag is true, the card gets
         // several classes at once and the styles decide which one shows.
-        tag.BindClass("teal", new Binding("IsLive"), null!);
-        tag.BindClass("amber", new Binding("IsElevated"), null!);
+        tag.BindClass("teal", new Binding("IsBusy"), null!);
+        tag.BindClass("amber", new Binding("IsWaiting"), null!);
         tag.BindClass("idle", new Binding("IsIdle"), null!);
 
         // The star column gives the info panel the leftover width, so the subtitle trims and the
@@ -114,7 +112,7 @@ public partial class PulseView : UserControl
             FontSize = 11,
             Foreground = Resource("TealBrightBrush") as IBrush,
         };
-        cost.Bind(TextBlock.TextProperty, new Binding("CostText"));
+        cost.Bind(TextBlock.TextProperty, new Binding("CostLabel"));
 
         var costPanel = new StackPanel
         {
@@ -140,7 +138,7 @@ public partial class PulseView : UserControl
             FontSize = 11,
         };
         Grid.SetColumn(tokens, 2);
-        tokens.Bind(TextBlock.TextProperty, new Binding("TokensText"));
+        tokens.Bind(TextBlock.TextProperty, new Binding("ContextLabel"));
 
         // The empty star column pushes tokens to the right edge.
         var costRow = new Grid
@@ -157,7 +155,7 @@ public partial class PulseView : UserControl
             Height = 8,
             CornerRadius = new CornerRadius(4),
         };
-        fill.Bind(Border.BackgroundProperty, new Binding("BarBrushKey") { Converter = ResourceLookupConverter.Instance });
+        fill.Bind(Border.BackgroundProperty, new Binding("ContextFillBrushKey") { Converter = ResourceLookupConverter.Instance });
         // The ancestor lookup finds the nearest Border above fill, which is track, so the width
         // follows the track's rendered width. fill must stay a direct child of track, with no
         // Border between them. For a proportional bar, a fraction of 0.25 on a 320-wide track
@@ -167,7 +165,7 @@ public partial class PulseView : UserControl
             Converter = FractionWidthConverter.Instance,
             Bindings =
             {
-                new Binding("BudgetFraction"),
+                new Binding("ContextFraction"),
                 new Binding("Bounds.Width")
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Border) },
@@ -190,7 +188,7 @@ public partial class PulseView : UserControl
             Classes = { "dim", "mono" },
             FontSize = 10.5,
         };
-        footnote.Bind(TextBlock.TextProperty, new Binding("Footnote"));
+        footnote.Bind(TextBlock.TextProperty, new Binding("PercentLabel"));
 
         var card = new Border
         {
@@ -212,8 +210,8 @@ public partial class PulseView : UserControl
             Margin = new Thickness(6, 0, 6, 0),
             Content = card,
         };
-        button.Bind(Button.CommandProperty, new Binding("OpenCommand"));
-        // An empty binding passes the whole session item, so OpenCommand receives the card's own
+        button.Bind(Button.CommandProperty, new Binding("SelectCommand"));
+        // An empty binding passes the whole session item, so SelectCommand receives the card's own
         // data.
         button.Bind(Button.CommandParameterProperty, new Binding());
 

@@ -74,7 +74,7 @@ namespace Bravibex.App.Views
             var heroIcon = Icon(14, "TealBrightBrush", "IconRhythm");
             heroIcon.VerticalAlignment = VerticalAlignment.Center;
             var rangeLabel = new TextBlock { FontSize = 11, VerticalAlignment = VerticalAlignment.Center };
-            rangeLabel.Bind(TextBlock.TextProperty, new Binding("RangeLabel"));
+            rangeLabel.Bind(TextBlock.TextProperty, new Binding("Eyebrow"));
             rangeLabel.Classes.Add("faint");
             rangeLabel.Classes.Add("mono");
             var heroTop = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -89,7 +89,7 @@ namespace Bravibex.App.Views
                 MaxWidth = 800,
                 HorizontalAlignment = HorizontalAlignment.Left,
             };
-            headline.Bind(TextBlock.TextProperty, new Binding("Headline"));
+            headline.Bind(TextBlock.TextProperty, new Binding("Insight"));
             headline.SetValue(TextBlock.ForegroundProperty, FindAppResource("TextBrush"));
 
             var summary = new TextBlock
@@ -99,7 +99,7 @@ namespace Bravibex.App.Views
                 MaxWidth = 800,
                 HorizontalAlignment = HorizontalAlignment.Left,
             };
-            summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+            summary.Bind(TextBlock.TextProperty, new Binding("InsightSub"));
             summary.Classes.Add("dim");
 
             var hero = new StackPanel { Spacing = 9 };
@@ -118,7 +118,7 @@ namespace Bravibex.App.Views
 
             // Working rhythm heatmap
             var heatCaption = Caption(null);
-            heatCaption.Bind(TextBlock.TextProperty, new Binding("HeatmapCaption"));
+            heatCaption.Bind(TextBlock.TextProperty, new Binding("HeatmapSubtitle"));
             var heatTitle = CardHeader("IconRhythm", "Working rhythm", heatCaption,
                 "When you work: each square is a day-of-week × hour over the selected range. Brighter means more activity.");
             heatTitle.VerticalAlignment = VerticalAlignment.Center;
@@ -193,14 +193,14 @@ namespace Bravibex.App.Views
             var toolMixCard = Card(20, toolMix);
             Grid.SetColumn(toolMixCard, 0);
 
-            var histogram = Items("SessionHistogram", ItemTemplate<RhythmHistogramBar>(serviceProvider, XamlClosure_6.Build_13));
+            var histogram = Items("Histogram", ItemTemplate<RhythmHistogramBar>(serviceProvider, XamlClosure_6.Build_13));
             // A fixed height gives the bars a stable frame to grow inside, whatever values the
             // items carry.
             histogram.Height = 110;
             histogram.ItemsPanel = PanelTemplate(serviceProvider, XamlClosure_6.Build_12);
 
             // The end labels only mark the first and last histogram buckets; the bucket edges
-            // themselves come from the SessionHistogram items.
+            // themselves come from the Histogram items.
             var shortest = Faint("<5m", 10);
             Grid.SetColumn(shortest, 0);
             var duration = Faint("duration", 10);
@@ -242,7 +242,7 @@ namespace Bravibex.App.Views
             var friction = new StackPanel { Spacing = 16 };
             friction.Children.Add(CardHeader("IconZap", "Where it stalls", Caption("this window vs your norm; the tick marks your baseline"),
                 "Friction points this window vs your typical. The filled bar is now; the tick mark is your baseline."));
-            friction.Children.Add(Items("FrictionRows", ItemTemplate<FrictionRow>(serviceProvider, XamlClosure_6.Build_14)));
+            friction.Children.Add(Items("Friction", ItemTemplate<FrictionRow>(serviceProvider, XamlClosure_6.Build_14)));
             content.Children.Add(Card(20, friction));
         }
 
@@ -276,7 +276,7 @@ namespace Bravibex.App.Views
             // key, so only the button whose key equals the current range is highlighted; the key
             // passed here must match the string the view model stores.
             button.BindClass("on", new Binding("SelectedRange") { Converter = StringEqualsConverter.Instance, ConverterParameter = range }, null);
-            button.Bind(Button.CommandProperty, new Binding("SetRangeCommand"));
+            button.Bind(Button.CommandProperty, new Binding("SelectRangeCommand"));
             return button;
         }
 

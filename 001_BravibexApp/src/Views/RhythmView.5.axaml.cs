@@ -8,9 +8,6 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Input;
-using Avalonia.Platform.Storage;
-using Bravibex.Domain.Models;
-using Bravibex.Infrastructure;
 using Bravibex.App.Converters;
 
 namespace Bravibex.App.Views;
@@ -27,16 +24,9 @@ public partial class RhythmView : UserControl
     private static readonly IDataTemplate LegendRowTemplate =
         new FuncDataTemplate<object>((_, _) => BuildEntryRow(), true);
 
-    public RhythmView()
-    {
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-    }
-
     /// <summary>
-    /// Items bound to these rows must expose BadgeBrushKey, BadgeText, BadgeForegroundKey, Title
-    /// and Detail.
+    /// Items bound to these rows must expose BadgeBrushKey, Rank, BadgeTextBrushKey, Name
+    /// and Count.
     /// </summary>
     private static Control BuildEntryRow()
     {
@@ -66,8 +56,8 @@ public partial class RhythmView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center
         };
-        badgeText.Bind(TextBlock.TextProperty, new Binding("BadgeText"));
-        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeForegroundKey") { Converter = ResourceLookupConverter.Instance });
+        badgeText.Bind(TextBlock.TextProperty, new Binding("Rank"));
+        badgeText.Bind(TextBlock.ForegroundProperty, new Binding("BadgeTextBrushKey") { Converter = ResourceLookupConverter.Instance });
         badge.Child = badgeText;
         row.Children.Add(badge);
 
@@ -79,7 +69,7 @@ public partial class RhythmView : UserControl
             Margin = new Thickness(9, 0, 8, 0)
         };
         Grid.SetColumn(title, 1);
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         // The brush is read once when the row is built. If no resource is found, the title keeps
         // its default foreground.
         if (Application.Current is { } app && app.TryFindResource("TextBrush", out var textBrush))
@@ -94,7 +84,7 @@ public partial class RhythmView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(detail, 2);
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("Count"));
         detail.Classes.Add("faint");
         detail.Classes.Add("mono");
         row.Children.Add(detail);

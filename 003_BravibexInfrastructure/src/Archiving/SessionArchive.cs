@@ -18,7 +18,7 @@ public sealed class SessionArchive
     private readonly Dictionary<string, (long Length, DateTime WrittenAt, AgentSession Session)> _parsed = new(StringComparer.Ordinal);
 
     public SessionArchive(ArchiveSweepProgress progress)
-        : this(progress, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Bravibex"), SessionFiles.RootOf)
+        : this(progress, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Bravibex"), SessionFiles.RootOf)
     {
     }
 
