@@ -85,8 +85,12 @@ public static class RhythmAggregator
     private static double CorrectionsPerSession(List<SessionMetrics> sessions) =>
         sessions.Count == 0 ? 0 : (double)sessions.Sum(s => s.Interruptions + s.Rejections) / sessions.Count;
 
-    private static double ToolReliability(List<SessionMetrics> sessions) =>
-        Share(sessions.SelectMany(s => s.ToolCalls).ToList(), c => !c.Failed);
+    /// <summary>The share of tool calls without an error; sessions that made no call had nothing fail.</summary>
+    private static double ToolReliability(List<SessionMetrics> sessions)
+    {
+        var calls = sessions.SelectMany(s => s.ToolCalls).ToList();
+        return calls.Count == 0 && sessions.Count > 0 ? 1 : Share(calls, c => !c.Failed);
+    }
 
     private static double ShellFailureRate(List<SessionMetrics> sessions) =>
         Share(sessions.SelectMany(s => s.ToolCalls).Where(c => c.IsShell).ToList(), c => c.Failed);
