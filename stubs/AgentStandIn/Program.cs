@@ -96,6 +96,8 @@ sealed class ClaudeSession(string folder, Guid id, string project, string model,
     {
         var write = 1_000 + random.Next(3_000);
         Context += 4_000 + random.Next(6_000);
+        // Past most of a 200K window the agent compacts its context, as Claude Code does.
+        if (Context > 180_000) Context = 40_000;
         return new
         {
             input_tokens = 50 + random.Next(500), output_tokens = output, cache_read_input_tokens = Context - write,

@@ -44,7 +44,7 @@ public partial class CostsView : UserControl
         };
         row.Child = grid;
 
-        // Code and profit take TextBrush and full size; the middle figures stay dim and smaller so
+        // Date and total take TextBrush and full size; the middle figures stay dim and smaller so
         // the result stands out.
         AddCell(grid, 0, "Date", 12, rightAligned: false, textBrush: true);
         AddCell(grid, 1, "Models", 12, rightAligned: false, textBrush: false, "dim");

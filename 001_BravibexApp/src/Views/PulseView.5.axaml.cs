@@ -11,7 +11,7 @@ using Bravibex.Domain;
 namespace Bravibex.App.Views;
 
 /// <summary>
-/// One pulse line: timestamp, status dot, request and body, in a mono meta
+/// One pulse line: time, status dot, title and description, in a mono meta
 /// column followed by the content, separated from the next line by a bottom border.
 /// </summary>
 public partial class PulseView : UserControl
@@ -59,7 +59,7 @@ public partial class PulseView : UserControl
                         [Grid.ColumnProperty] = 2,
                         Children = {
                             new TextBlock {
-                                // The title stays on one line, while the body wraps within the
+                                // The title stays on one line, while the description wraps within the
                                 // Star column's remaining width.
                                 FontSize = 12.5, FontWeight = Avalonia.Media.FontWeight.SemiBold,
                                 [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(FeedEvent.Title)),
