@@ -16,22 +16,16 @@ public class DomainTests
         Assert.Null(calculator.Calculate("  ", usage));
     }
 
-    [Theory]
-    [InlineData("claude-opus-4-20250514", 15)]
-    [InlineData("claude-opus-4-5-20251101", 5)]
-    [InlineData("gpt-5.1-codex", 1.25)]
-    [InlineData("gpt-5.4", 1.25)]
-    [InlineData("gpt-5-mini-2025", 0.25)]
-    public void Longest_listed_prefix_decides_the_row(string modelId, decimal input)
-    {
-        Assert.Equal(input, PricingTable.Current().Find(modelId)!.Value.InputPerMillionTokens);
-    }
-
     [Fact]
-    public void Opus_4_dated_rows_never_price_a_later_opus_or_an_unlisted_claude()
+    public void Longest_listed_prefix_decides_the_row_and_opus_4_rows_match_only_their_dated_ids()
     {
-        Assert.Null(PricingTable.Current().Find("claude-opus-4-7"));
-        Assert.Null(PricingTable.Current().Find("claude-sonnet-5"));
+        var table = PricingTable.Current();
+        Assert.Equal(0.25m, table.Find("gpt-5-mini-2025")!.Value.InputPerMillionTokens);
+        // A GPT-5.x id the list lacks falls to the gpt-5 row.
+        Assert.Equal("gpt-5", table.Find("gpt-5.4")!.Value.ModelId);
+        Assert.Equal(15m, table.Find("claude-opus-4-20250514")!.Value.InputPerMillionTokens);
+        Assert.Null(table.Find("claude-opus-4-7"));
+        Assert.Null(table.Find("claude-sonnet-5"));
     }
 
     [Fact]

@@ -65,6 +65,9 @@ public class RhythmTests
         var first = RhythmAggregator.Aggregate([Session(0, 0, 10)], 7, Today);
 
         Assert.Equal(new RhythmMetric(10, 30, true), overview.FocusMinutes);
+        // Sessions that made no tool call had nothing fail; a window without sessions has no reliability.
+        Assert.Equal(new RhythmMetric(1, 1, true), overview.ToolReliability);
+        Assert.Equal(0, RhythmAggregator.Aggregate([], 7, Today).ToolReliability.Current);
         Assert.Equal(-2.0 / 3, overview.FocusMinutes.DeltaFraction, 6);
         Assert.False(first.FocusMinutes.HasBaseline);
         Assert.Equal(0, first.FocusMinutes.DeltaFraction);

@@ -14,8 +14,7 @@ public sealed class SessionArchive
     private readonly Func<AgentSource, string> _agentRoot;
     private readonly SemaphoreSlim _gate = new(1, 1);
 
-    /// <summary>Parsed sessions by archived path, with the length and write time they were parsed at.</summary>
-    private readonly Dictionary<string, (long Length, DateTime WrittenAt, AgentSession Session)> _parsed = new(StringComparer.Ordinal);
+    private readonly SessionCache _parsed = new();
 
     public SessionArchive(ArchiveSweepProgress progress)
         : this(progress, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "Bravibex"), SessionFiles.RootOf)
@@ -109,17 +108,6 @@ public sealed class SessionArchive
     /// <summary>Reads the archived files of one agent, parsing again only those that changed.</summary>
     private List<AgentSession> Analyze(AgentSource source)
     {
-        var sessions = new List<AgentSession>();
-        foreach (var file in SessionFiles.List(source, ArchiveRootOf(source)))
-        {
-            var info = new FileInfo(file);
-            if (!_parsed.TryGetValue(file, out var entry) || entry.Length != info.Length || entry.WrittenAt != info.LastWriteTimeUtc)
-            {
-                entry = (info.Length, info.LastWriteTimeUtc, SessionFiles.Read(source, file));
-                _parsed[file] = entry;
-            }
-            sessions.Add(entry.Session);
-        }
-        return sessions;
+        return SessionFiles.List(source, ArchiveRootOf(source)).Select(file => _parsed.Read(source, new FileInfo(file))).ToList();
     }
 }

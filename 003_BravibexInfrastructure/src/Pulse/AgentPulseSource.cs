@@ -18,7 +18,7 @@ public sealed class AgentPulseSource : IPulseSource
     private readonly string _root;
     private readonly TimeProvider _time;
     private readonly CostCalculator _calculator = new(PricingTable.Current());
-    private readonly Dictionary<string, (long Length, DateTime WrittenAt, AgentSession Session)> _parsed = new(StringComparer.Ordinal);
+    private readonly SessionCache _parsed = new();
     private readonly Lock _lock = new();
 
     public AgentPulseSource(AgentSource source)
@@ -80,19 +80,11 @@ public sealed class AgentPulseSource : IPulseSource
     {
         lock (_lock)
         {
-            var sessions = new List<AgentSession>();
-            foreach (var file in SessionFiles.List(_source, _root))
-            {
-                var info = new FileInfo(file);
-                if (!written(new DateTimeOffset(info.LastWriteTimeUtc, TimeSpan.Zero))) continue;
-                if (!_parsed.TryGetValue(file, out var entry) || entry.Length != info.Length || entry.WrittenAt != info.LastWriteTimeUtc)
-                {
-                    entry = (info.Length, info.LastWriteTimeUtc, SessionFiles.Read(_source, file));
-                    _parsed[file] = entry;
-                }
-                sessions.Add(entry.Session);
-            }
-            return sessions;
+            return SessionFiles.List(_source, _root)
+                .Select(file => new FileInfo(file))
+                .Where(info => written(new DateTimeOffset(info.LastWriteTimeUtc, TimeSpan.Zero)))
+                .Select(info => _parsed.Read(_source, info))
+                .ToList();
         }
     }
 
