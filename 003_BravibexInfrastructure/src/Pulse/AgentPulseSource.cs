@@ -18,6 +18,7 @@ public sealed class AgentPulseSource : IPulseSource
     private readonly string _root;
     private readonly TimeProvider _time;
     private readonly CostCalculator _calculator = new(PricingTable.Current());
+    private static readonly ContextWindowTable Windows = ContextWindowTable.Current();
     private readonly SessionCache _parsed = new();
     private readonly Lock _lock = new();
 
@@ -90,7 +91,7 @@ public sealed class AgentPulseSource : IPulseSource
 
     /// <summary>The table's window for the session's model; for Codex, the file's own where the table lists none.</summary>
     private static long WindowOf(AgentSession session) =>
-        ContextWindowTable.Current().Find(session.LastModel) ?? session.ReportedContextWindow;
+        Windows.Find(session.LastModel) ?? session.ReportedContextWindow;
 
     private LiveSession ToLive(AgentSession session, DateTimeOffset now)
     {
