@@ -101,6 +101,9 @@ public sealed class AppTests : IDisposable
         Assert.IsType<SettingsViewModel>(shell.CurrentPage);
         Assert.Single(window.GetVisualDescendants().OfType<SettingsView>());
         Assert.DoesNotContain(window.GetVisualDescendants().OfType<Button>(), b => b.Classes.Contains("active"));
+
+        shell.BackToInsightsCommand.Execute(null);
+        Assert.IsType<InsightsViewModel>(shell.CurrentPage);
     }
 
     [AvaloniaFact]

@@ -77,12 +77,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         _logger = logger;
 
         var settings = new SettingsViewModel();
+        var insights = new InsightsViewModel();
         _pages = new Dictionary<string, PageViewModelBase>(StringComparer.Ordinal)
         {
             [costs.NavKey] = costs,
             [pulse.NavKey] = pulse,
             [rhythm.NavKey] = rhythm,
             [settings.NavKey] = settings,
+            [insights.NavKey] = insights,
         };
 
         NavEntries =
