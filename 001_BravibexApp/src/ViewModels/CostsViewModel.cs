@@ -232,7 +232,8 @@ public sealed partial class CostsViewModel : PageViewModelBase, IDisposable
 
     async Task ReaggregateAsync(CancellationToken cancellationToken)
     {
-        var range = RangeFor(SelectedRange);
+        var selected = SelectedRange;
+        var range = RangeFor(selected);
 
         // Aggregation runs on the thread pool. The token only stops it from starting, not while it
         // is running.
@@ -240,7 +241,13 @@ public sealed partial class CostsViewModel : PageViewModelBase, IDisposable
             () => CostAggregator.Aggregate(_entries, range, DailyThresholdDays),
             cancellationToken);
 
-        Apply(overview, RangeLabel(SelectedRange));
+        // A range switch made while this ran has started its own aggregation, which applies instead.
+        if (selected != SelectedRange)
+        {
+            return;
+        }
+
+        Apply(overview, RangeLabel(selected));
     }
 
     void Apply(CostOverview overview, string rangeLabel)

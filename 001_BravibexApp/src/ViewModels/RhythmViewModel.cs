@@ -155,11 +155,17 @@ public sealed partial class RhythmViewModel : PageViewModelBase, IDisposable
 
     async Task ReaggregateAsync(CancellationToken cancellationToken)
     {
-        var days = DaysFor(SelectedRange);
+        var selected = SelectedRange;
+        var days = DaysFor(selected);
         var today = DateOnly.FromDateTime(DateTime.Today);
         // Aggregation runs off the UI thread; the token only stops it from starting, not once it
         // is running.
         var overview = await Task.Run(() => RhythmAggregator.Aggregate(_sessions, days, today), cancellationToken);
+        // A range switch made while this ran has started its own aggregation, which applies instead.
+        if (selected != SelectedRange)
+        {
+            return;
+        }
         Apply(overview);
     }
 
