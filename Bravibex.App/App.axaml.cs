@@ -20,7 +20,7 @@ public partial class App : Application
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
-        av.PopulateBrushes(null, Resources);
+        BrushesXaml.PopulateBrushes(null, Resources);
         var controls = new Styles();
         AppXaml.PopulateControls(null!, controls);
         Styles.Add(controls);

@@ -21,7 +21,7 @@ namespace CompiledAvaloniaXaml {
         /// the name scope completed.
         /// </summary>
         public static void PopulateControls(IServiceProvider serviceProvider, Styles styles) {
-            var context = new XamlIlContext.Context<Styles>(serviceProvider, new object[] { ax.Singleton }, "avares://Bravibex.App/Styles/Controls.axaml");
+            var context = new XamlIlContext.Context<Styles>(serviceProvider, new object[] { XamlStaticProvider.Singleton }, "avares://Bravibex.App/Styles/Controls.axaml");
             context.RootObject = styles;
             context.IntermediateRoot = styles;
             context.PushParent(styles);
@@ -416,7 +416,7 @@ namespace CompiledAvaloniaXaml {
             var resource = new DynamicResourceExtension(key);
             // The target property has to be set before ProvideValue runs. It is cleared straight
             // afterwards so the next extension evaluated on this context does not pick it up.
-            context.ProvideTargetProperty = XamlIlHelpers.rp();
+            context.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             setter.Value = resource.ProvideValue((IServiceProvider)context);
             context.ProvideTargetProperty = null;
             context.PopParent();

@@ -67,12 +67,12 @@ namespace CompiledAvaloniaXaml
     public static class XamlIlHelpers
     {
         /// <summary>The property a resource setter resolves for: the setter's value.</summary>
-        public static object rp() => typeof(Setter).GetProperty(nameof(Setter.Value))!;
+        public static object SetterValueProperty() => typeof(Setter).GetProperty(nameof(Setter.Value))!;
     }
 
     /// <summary>The static provider every compiled context carries.</summary>
-    public sealed class ax
+    public sealed class XamlStaticProvider
     {
-        public static readonly ax Singleton = new();
+        public static readonly XamlStaticProvider Singleton = new();
     }
 }

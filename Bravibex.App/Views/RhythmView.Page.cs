@@ -109,11 +109,11 @@ namespace Bravibex.App.Views
             content.Children.Add(Card(22, hero));
 
             // Key figures
-            var kpis = Items("Kpis", ItemTemplate<RhythmKpi>(serviceProvider, XamlClosure_6.Build_2));
+            var kpis = Items("Kpis", ItemTemplate<RhythmKpi>(serviceProvider, PageTemplates.KpiCard));
             // Negative side margins cancel the outer spacing of the first and last figure, so the
             // row lines up with the card edges above and below.
             kpis.Margin = new Thickness(-6, 0, -6, 0);
-            kpis.ItemsPanel = PanelTemplate(serviceProvider, XamlClosure_6.Build_1);
+            kpis.ItemsPanel = PanelTemplate(serviceProvider, PageTemplates.KpiPanel);
             content.Children.Add(kpis);
 
             // Working rhythm heatmap
@@ -165,20 +165,20 @@ namespace Bravibex.App.Views
             var heat = new StackPanel { Spacing = 14 };
             heat.Children.Add(heatHeader);
             heat.Children.Add(hourAxis);
-            heat.Children.Add(Items("HeatRows", ItemTemplate<HeatRow>(serviceProvider, XamlClosure_6.Build_5)));
+            heat.Children.Add(Items("HeatRows", ItemTemplate<HeatRow>(serviceProvider, PageTemplates.HeatRow)));
             content.Children.Add(Card(20, heat));
 
             // What you lean on
             var ranked = new Grid { ColumnDefinitions = new ColumnDefinitions("*,24,*,24,*") };
             ranked.Children.Add(RankedColumn(0, "Skills",
                 "The skills Claude Code invoked most this period (your custom project skills and plugin skills).",
-                "TopSkills", ItemTemplate<RankedItem>(serviceProvider, XamlClosure_6.Build_8)));
+                "TopSkills", ItemTemplate<RankedItem>(serviceProvider, PageTemplates.RankedRow)));
             ranked.Children.Add(RankedColumn(2, "Subagents",
                 "The sub-agents Claude Code spawned most this period (your custom agents and the built-in ones).",
-                "TopSubagents", ItemTemplate<RankedItem>(serviceProvider, XamlClosure_6.Build_9)));
+                "TopSubagents", ItemTemplate<RankedItem>(serviceProvider, PageTemplates.RankedRow)));
             ranked.Children.Add(RankedColumn(4, "Rules",
                 "The project rule and CLAUDE.md files loaded into context most often this period.",
-                "TopRules", ItemTemplate<RankedItem>(serviceProvider, XamlClosure_6.Build_10)));
+                "TopRules", ItemTemplate<RankedItem>(serviceProvider, PageTemplates.RankedRow)));
 
             var leanOn = new StackPanel { Spacing = 16 };
             leanOn.Children.Add(CardHeader("IconLayers", "What you lean on", Caption("top 10 this period"), null));
@@ -189,15 +189,15 @@ namespace Bravibex.App.Views
             var toolMix = new StackPanel { Spacing = 15 };
             toolMix.Children.Add(CardHeader("IconWork", "How you work", Caption("tool mix"),
                 "Which tools you used most this period. MCP tools (like Serena) are grouped per server, not per command."));
-            toolMix.Children.Add(Items("ToolMix", ItemTemplate<RhythmBar>(serviceProvider, XamlClosure_6.Build_11)));
+            toolMix.Children.Add(Items("ToolMix", ItemTemplate<RhythmBar>(serviceProvider, PageTemplates.ToolMixRow)));
             var toolMixCard = Card(20, toolMix);
             Grid.SetColumn(toolMixCard, 0);
 
-            var histogram = Items("Histogram", ItemTemplate<RhythmHistogramBar>(serviceProvider, XamlClosure_6.Build_13));
+            var histogram = Items("Histogram", ItemTemplate<RhythmHistogramBar>(serviceProvider, PageTemplates.HistogramBar));
             // A fixed height gives the bars a stable frame to grow inside, whatever values the
             // items carry.
             histogram.Height = 110;
-            histogram.ItemsPanel = PanelTemplate(serviceProvider, XamlClosure_6.Build_12);
+            histogram.ItemsPanel = PanelTemplate(serviceProvider, PageTemplates.HistogramPanel);
 
             // The end labels only mark the first and last histogram buckets; the bucket edges
             // themselves come from the Histogram items.
@@ -242,7 +242,7 @@ namespace Bravibex.App.Views
             var friction = new StackPanel { Spacing = 16 };
             friction.Children.Add(CardHeader("IconZap", "Where it stalls", Caption("this window vs your norm; the tick marks your baseline"),
                 "Friction points this window vs your typical. The filled bar is now; the tick mark is your baseline."));
-            friction.Children.Add(Items("Friction", ItemTemplate<FrictionRow>(serviceProvider, XamlClosure_6.Build_14)));
+            friction.Children.Add(Items("Friction", ItemTemplate<FrictionRow>(serviceProvider, PageTemplates.FrictionRow)));
             content.Children.Add(Card(20, friction));
         }
 

@@ -14,14 +14,14 @@ public partial class RhythmView : UserControl
         InitializeComponent();
         // The page is built in code; its item templates are this view's resources, reached as the
         // root object of the context handed to the builders.
-        var context = new XamlIlContext.Context<RhythmView>(null, new object[] { ax.Singleton }, "avares://Bravibex.App/Views/RhythmView.axaml");
+        var context = new XamlIlContext.Context<RhythmView>(null, new object[] { XamlStaticProvider.Singleton }, "avares://Bravibex.App/Views/RhythmView.axaml");
         context.RootObject = this;
         context.IntermediateRoot = this;
         Populate(context, this);
     }
 
     /// <summary>The builders of the page's item templates and panels, each from this view's resources.</summary>
-    private static class XamlClosure_6
+    private static class PageTemplates
     {
         private static RhythmView ViewOf(IServiceProvider serviceProvider) =>
             (RhythmView)((IRootObjectProvider)serviceProvider.GetService(typeof(IRootObjectProvider))!).RootObject;
@@ -30,26 +30,22 @@ public partial class RhythmView : UserControl
             ((IDataTemplate)ViewOf(serviceProvider).Resources[key]!).Build(null)!;
 
         /// <summary>The KPI panel: four columns.</summary>
-        public static object Build_1(IServiceProvider serviceProvider) =>
+        public static object KpiPanel(IServiceProvider serviceProvider) =>
             ((ITemplate<Panel?>)ViewOf(serviceProvider).Resources["KpiPanelTemplate"]!).Build()!;
 
-        public static object Build_2(IServiceProvider serviceProvider) => Template(serviceProvider, "KpiCardTemplate");
+        public static object KpiCard(IServiceProvider serviceProvider) => Template(serviceProvider, "KpiCardTemplate");
 
-        public static object Build_5(IServiceProvider serviceProvider) => Template(serviceProvider, "HeatRowTemplate");
+        public static object HeatRow(IServiceProvider serviceProvider) => Template(serviceProvider, "HeatRowTemplate");
 
-        public static object Build_8(IServiceProvider serviceProvider) => Template(serviceProvider, "RankedRowTemplate");
+        public static object RankedRow(IServiceProvider serviceProvider) => Template(serviceProvider, "RankedRowTemplate");
 
-        public static object Build_9(IServiceProvider serviceProvider) => Template(serviceProvider, "RankedRowTemplate");
-
-        public static object Build_10(IServiceProvider serviceProvider) => Template(serviceProvider, "RankedRowTemplate");
-
-        public static object Build_11(IServiceProvider serviceProvider) => Template(serviceProvider, "ToolMixRowTemplate");
+        public static object ToolMixRow(IServiceProvider serviceProvider) => Template(serviceProvider, "ToolMixRowTemplate");
 
         /// <summary>The histogram panel: the bars side by side in one row.</summary>
-        public static object Build_12(IServiceProvider serviceProvider) => new Avalonia.Controls.Primitives.UniformGrid { Rows = 1 };
+        public static object HistogramPanel(IServiceProvider serviceProvider) => new Avalonia.Controls.Primitives.UniformGrid { Rows = 1 };
 
-        public static object Build_13(IServiceProvider serviceProvider) => Template(serviceProvider, "BarTemplate");
+        public static object HistogramBar(IServiceProvider serviceProvider) => Template(serviceProvider, "BarTemplate");
 
-        public static object Build_14(IServiceProvider serviceProvider) => Template(serviceProvider, "FrictionRowTemplate");
+        public static object FrictionRow(IServiceProvider serviceProvider) => Template(serviceProvider, "FrictionRowTemplate");
     }
 }

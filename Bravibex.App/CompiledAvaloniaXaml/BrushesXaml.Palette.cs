@@ -5,139 +5,139 @@ using Avalonia.Media;
 
 namespace CompiledAvaloniaXaml
 {
-    public partial class av
+    public partial class BrushesXaml
     {
-        private partial class XamlClosure_1
+        private partial class BrushBuilders
         {
             /// <summary>
-            /// Each Build method returns a new brush made from one named theme colour. Renaming a
+            /// Each builder here returns a new brush made from one named theme colour. Renaming a
             /// colour key here without renaming the resource breaks that brush's lookup.
             /// </summary>
-            public static object Build_14(IServiceProvider serviceProvider)
+            public static object BlueBrush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "BlueColor");
             }
 
-            public static object Build_15(IServiceProvider serviceProvider)
+            public static object VioletBrush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "VioletColor");
             }
 
-            public static object Build_16(IServiceProvider serviceProvider)
+            public static object RoseBrush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "RoseColor");
             }
 
-            public static object Build_17(IServiceProvider serviceProvider)
+            public static object AgentClaudeBrush(IServiceProvider serviceProvider)
             {
                 // The three agent brushes are one per assistant, with a separate colour for any
                 // other assistant.
                 return CreateSolidBrush(serviceProvider, "AgentClaudeColor");
             }
 
-            public static object Build_18(IServiceProvider serviceProvider)
+            public static object AgentCodexBrush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "AgentCodexColor");
             }
 
-            public static object Build_19(IServiceProvider serviceProvider)
+            public static object AgentOtherBrush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "AgentOtherColor");
             }
 
-            public static object Build_20(IServiceProvider serviceProvider)
+            public static object ModelOpus1Brush(IServiceProvider serviceProvider)
             {
                 // Each model family has numbered colour variants, four each for Opus, Sonnet and
                 // Gpt, and three each for Haiku and Frontier.
                 return CreateSolidBrush(serviceProvider, "ModelOpus1Color");
             }
 
-            public static object Build_21(IServiceProvider serviceProvider)
+            public static object ModelOpus2Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelOpus2Color");
             }
 
-            public static object Build_22(IServiceProvider serviceProvider)
+            public static object ModelOpus3Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelOpus3Color");
             }
 
-            public static object Build_23(IServiceProvider serviceProvider)
+            public static object ModelOpus4Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelOpus4Color");
             }
 
-            public static object Build_24(IServiceProvider serviceProvider)
+            public static object ModelSonnet1Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelSonnet1Color");
             }
 
-            public static object Build_25(IServiceProvider serviceProvider)
+            public static object ModelSonnet2Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelSonnet2Color");
             }
 
-            public static object Build_26(IServiceProvider serviceProvider)
+            public static object ModelSonnet3Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelSonnet3Color");
             }
 
-            public static object Build_27(IServiceProvider serviceProvider)
+            public static object ModelSonnet4Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelSonnet4Color");
             }
 
-            public static object Build_28(IServiceProvider serviceProvider)
+            public static object ModelHaiku1Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelHaiku1Color");
             }
 
-            public static object Build_29(IServiceProvider serviceProvider)
+            public static object ModelHaiku2Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelHaiku2Color");
             }
 
-            public static object Build_30(IServiceProvider serviceProvider)
+            public static object ModelHaiku3Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelHaiku3Color");
             }
 
-            public static object Build_31(IServiceProvider serviceProvider)
+            public static object ModelFrontier1Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelFrontier1Color");
             }
 
-            public static object Build_32(IServiceProvider serviceProvider)
+            public static object ModelFrontier2Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelFrontier2Color");
             }
 
-            public static object Build_33(IServiceProvider serviceProvider)
+            public static object ModelFrontier3Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelFrontier3Color");
             }
 
-            public static object Build_34(IServiceProvider serviceProvider)
+            public static object ModelGpt1Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelGpt1Color");
             }
 
-            public static object Build_35(IServiceProvider serviceProvider)
+            public static object ModelGpt2Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelGpt2Color");
             }
 
-            public static object Build_36(IServiceProvider serviceProvider)
+            public static object ModelGpt3Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelGpt3Color");
             }
 
-            public static object Build_37(IServiceProvider serviceProvider)
+            public static object ModelGpt4Brush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "ModelGpt4Color");
             }
 
-            public static object Build_38(IServiceProvider serviceProvider)
+            public static object KpiCardBrush(IServiceProvider serviceProvider)
             {
                 // Runs from the top-left corner to the bottom-right corner of whatever area it
                 // fills. Relative units make it scale with the card, so a 200x100 card and a
@@ -156,29 +156,29 @@ namespace CompiledAvaloniaXaml
                 return brush;
             }
 
-            public static object Build_39(IServiceProvider serviceProvider)
+            public static object TealDimBrush(IServiceProvider serviceProvider)
             {
                 // The accent brushes from here on use the dim and glow shades of the theme
                 // colours.
                 return CreateSolidBrush(serviceProvider, "TealDimColor");
             }
 
-            public static object Build_40(IServiceProvider serviceProvider)
+            public static object TealGlowBrush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "TealGlowColor");
             }
 
-            public static object Build_41(IServiceProvider serviceProvider)
+            public static object AmberDimBrush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "AmberDimColor");
             }
 
-            public static object Build_42(IServiceProvider serviceProvider)
+            public static object RedDimBrush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "RedDimColor");
             }
 
-            public static object Build_43(IServiceProvider serviceProvider)
+            public static object BlueDimBrush(IServiceProvider serviceProvider)
             {
                 return CreateSolidBrush(serviceProvider, "BlueDimColor");
             }
