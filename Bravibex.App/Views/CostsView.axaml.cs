@@ -10,8 +10,8 @@ using Bravibex.App.ViewModels;
 namespace Bravibex.App.Views;
 
 /// <summary>
-/// The Costs profitability report: filter chips + scope toggle, headline KPIs, and the
-/// per-product breakdown.
+/// The Costs page: the range switch, headline KPIs, the spend chart and shares, and the
+/// breakdown table.
 /// </summary>
 public partial class CostsView : UserControl
 {
@@ -20,14 +20,14 @@ public partial class CostsView : UserControl
         InitializeComponent();
     }
 
-    /// <summary>Row template for the per-product breakdown.</summary>
-    public IDataTemplate ProductRowTemplate => new FuncDataTemplate<object>((_, _) => BuildProductRow());
+    /// <summary>Row template of the breakdown table: one <see cref="CostRow"/>.</summary>
+    public IDataTemplate CostRowTemplate => new FuncDataTemplate<object>((_, _) => BuildCostRow());
 
     /// <summary>
     /// Builds one breakdown row in code; columns must stay in step with any header grid using the
-    /// same widths, 120,*,90,90,110,90, where only the name column stretches.
+    /// same widths, 120,*,90,90,110,90, where only the models column stretches.
     /// </summary>
-    private Control BuildProductRow()
+    private Control BuildCostRow()
     {
         var row = new Border
         {
