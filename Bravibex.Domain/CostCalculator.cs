@@ -4,7 +4,7 @@ namespace Bravibex.Domain;
 /// Prices <see cref="TokenUsage"/> using a <see cref="PricingTable"/>. Pure: same inputs, same
 /// cost, no I/O. The one question it answers is "what did this cost, given the rates in force" —
 /// it does not decide what to do about a model with no rate, which is the caller's call
-/// (SPEC analytics-and-cost.md: "never silently priced at zero").
+/// (never silently priced at zero).
 /// </summary>
 public sealed class CostCalculator
 {

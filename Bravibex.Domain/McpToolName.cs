@@ -2,7 +2,7 @@ namespace Bravibex.Domain;
 
 /// <summary>
 /// Reads an MCP server identity out of a raw tool name, and turns a server identity into the
-/// label the gallery shows (SPEC session-tools.md, "Display naming").
+/// label the gallery shows.
 /// </summary>
 /// <remarks>
 /// Claude Code names an MCP tool in the <c>mcp__server__tool</c> form, and a built-in tool carries

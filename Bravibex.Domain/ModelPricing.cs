@@ -7,7 +7,7 @@ namespace Bravibex.Domain;
 /// <see cref="InputPerMillionTokens"/> cannot leave a stale cache cost behind.
 /// </summary>
 /// <remarks>
-/// Cost calculation is pure (ADR 0011) and every token count is an integer; a <see cref="decimal"/>
+/// Cost calculation is pure and every token count is an integer; a <see cref="decimal"/>
 /// rate keeps the result exact to the cent rather than accumulating float rounding across millions
 /// of tokens. Money is not token counting, so exactness here is the contract, not caution.
 /// </remarks>

@@ -3,7 +3,7 @@ namespace Bravibex.Domain;
 /// <summary>
 /// A monetary amount. Exact decimal, not a float: a drifting cost total is a lie the
 /// analytics view cannot afford to show. Carries no currency — every figure Bravibex
-/// computes is USD (ADR 0010).
+/// computes is USD.
 /// </summary>
 public readonly record struct Money(decimal Amount)
 {

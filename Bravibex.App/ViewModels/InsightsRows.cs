@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 /// <summary>One point in the daily session-rhythm feed.</summary>
 /// <param name="Time">Local time of day.</param>
-/// <param name="DotBrushKey">C4 token key for the timeline dot colour.</param>
+/// <param name="DotBrushKey">Brush key of the timeline dot colour.</param>
 /// <param name="Title">Short event title.</param>
 /// <param name="Description">One-line description.</param>
 public sealed record FeedEvent(string Time, string DotBrushKey, string Title, string Description);
@@ -38,7 +38,7 @@ public sealed record FrictionRow(
     /// <summary>True when the tag is the neutral "idle" tone.</summary>
     public bool IsIdle => string.Equals(this.TagClass, "idle", StringComparison.Ordinal);
 
-    /// <summary>C4 token key for this row's bar fill, by tag tone.</summary>
+    /// <summary>Brush key of this row's bar fill, by tag tone.</summary>
     public string FillBrushKey => this.TagClass switch
     {
         "amber" => "AmberBrush",

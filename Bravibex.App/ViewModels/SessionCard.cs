@@ -4,12 +4,12 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace Bravibex.App.ViewModels;
 
-/// <summary>One per-session card. C2 sets live states; C3 wires tokens, context, cost,
-/// elapsed, project, source badge, and Insight.</summary>
+/// <summary>One per-session card: its live state, tokens, context, cost, elapsed time, project,
+/// source badge and insight.</summary>
 public sealed partial class SessionCard : ObservableObject
 {
     /// <summary>Per-session "Enter focus mode" command (set by
-    /// <see cref="SessionListViewModel"/> when it materializes the card).</summary>
+    /// <see cref="PulseViewModel"/> when it materializes the card).</summary>
     public IRelayCommand SelectCommand { get; }
 
     /// <summary>
@@ -26,18 +26,18 @@ public sealed partial class SessionCard : ObservableObject
         SelectCommand = selectCommand;
     }
 
-    /// <summary>Stable session id (card order stays put — M1).</summary>
+    /// <summary>Stable session id (card order stays put).</summary>
     public string SessionId { get; }
 
-    /// <summary>Project breadcrumb text (omitted for outer-loop). C3.</summary>
+    /// <summary>Project breadcrumb text (omitted for outer-loop).</summary>
     [ObservableProperty]
     public partial string Project { get; set; } = string.Empty;
 
-    /// <summary>Source badge text (e.g. "⌨ Interactive" / "⚙ outer-loop"). C3.</summary>
+    /// <summary>Source badge text (e.g. "⌨ Interactive" / "⚙ outer-loop").</summary>
     [ObservableProperty]
     public partial string SourceLabel { get; set; } = string.Empty;
 
-    /// <summary>The card's source-accent border brush key. C3.</summary>
+    /// <summary>The card's source-accent border brush key.</summary>
     [ObservableProperty]
     public partial string SourceBrushKey { get; set; } = "TealBrightBrush";
 
@@ -76,7 +76,7 @@ public sealed partial class SessionCard : ObservableObject
     public partial bool IsIdle { get; set; }
 
     /// <summary>h:mm since the session's first event (live, refreshed each
-    /// re-derive — M2).</summary>
+    /// re-derive).</summary>
     [ObservableProperty]
     public partial string Elapsed { get; set; } = string.Empty;
 
@@ -100,7 +100,7 @@ public sealed partial class SessionCard : ObservableObject
 
     /// <summary>
     /// The session's self-set window title from its latest Ghostty OSC ("this tab is
-    /// doing X"), or empty when the session has published none. C7.
+    /// doing X"), or empty when the session has published none.
     /// </summary>
     [ObservableProperty]
     public partial string Title { get; set; } = string.Empty;
@@ -122,7 +122,7 @@ public sealed partial class SessionCard : ObservableObject
     public partial double CompactFraction { get; set; } = 0.86;
 
     /// <summary>The plain-English headline, e.g. "Working in 'X' — it's used 72% of its
-    /// context window (compacts ~86%) and has spent ~$Y this session." C7.</summary>
+    /// context window (compacts ~86%) and has spent ~$Y this session."</summary>
     [ObservableProperty]
     public partial string Insight { get; set; } = string.Empty;
 
