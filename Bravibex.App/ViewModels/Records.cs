@@ -4,11 +4,11 @@ namespace Bravibex.App.ViewModels;
 /// KPI card header with optional delta chip.
 /// </summary>
 public sealed record KpiCard(
-    string IconKey,         // icon key, e.g., "Clock"
-    string Label,           // "TIEMPO PROMEDIO"
-    string Value,           // "2d 18h"
-    string? Unit,           // "por pedido" or null
-    string? Delta,          // "↓ 12% vs mes previo"
+    string IconKey,         // icon key, e.g. "IconCoins"
+    string Label,           // "Total spend"
+    string Value,           // "$1,235"
+    string? Unit,           // a unit after the value, or null
+    string? Delta,          // "last 30 days"
     bool DeltaUp = false)
 {
     /// <summary>
