@@ -417,19 +417,19 @@ namespace CompiledAvaloniaXaml {
             // The target property has to be set before ProvideValue runs. It is cleared straight
             // afterwards so the next extension evaluated on this context does not pick it up.
             context.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
-            setter.Value = resource.ProvideValue((IServiceProvider)context);
+            setter.Value = resource.ProvideValue(context);
             context.ProvideTargetProperty = null;
             context.PopParent();
             return setter;
         }
 
         /// <summary>
-        /// This is the ARGB form with a zero alpha byte, so the brush is fully transparent. It is
+        /// Transparent, so the brush is fully see-through. It is
         /// not null. In Avalonia a transparent background still takes pointer hits and a null one
         /// does not, so buttons cleared this way stay clickable across their whole area.
         /// </summary>
         private static ImmutableSolidColorBrush Clear() {
-            return new ImmutableSolidColorBrush(0x00FFFFFFu);
+            return new ImmutableSolidColorBrush(Colors.Transparent);
         }
 
         /// <summary>
