@@ -1,10 +1,16 @@
 using System;
+using Avalonia;
 using System.Linq;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Shapes;
 using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Bravibex.App.Converters;
 using Bravibex.App.ViewModels;
 using Bravibex.Domain;
 
@@ -28,32 +34,32 @@ public partial class PulseView : UserControl
         // Brushes are looked up once, when the line is built, so later changes to them are not
         // picked up. A missing key or a non-brush value leaves the property null.
         return new Border {
-            BorderBrush = this.FindResource("BorderBrush") as Avalonia.Media.IBrush,
-            BorderThickness = new Avalonia.Thickness(0, 0, 0, 1),
+            BorderBrush = this.FindResource("BorderBrush") as IBrush,
+            BorderThickness = new Thickness(0, 0, 0, 1),
             Child = new Grid {
                 ColumnDefinitions = new ColumnDefinitions {
-                    new ColumnDefinition(new Avalonia.Controls.GridLength(48)),     // timestamp
-                    new ColumnDefinition(Avalonia.Controls.GridLength.Auto),         // indicator
-                    new ColumnDefinition(Avalonia.Controls.GridLength.Star),         // content
+                    new ColumnDefinition(new GridLength(48)), // timestamp
+                    new ColumnDefinition(GridLength.Auto),    // indicator
+                    new ColumnDefinition(GridLength.Star),    // content
                 },
-                Margin = new Avalonia.Thickness(0, 11, 0, 11),
+                Margin = new Thickness(0, 11, 0, 11),
                 Children = {
                     new TextBlock {
                         // The first column is fixed at 48, so dots and content line up across rows
                         // whatever the timestamp length.
                         [Grid.ColumnProperty] = 0, FontSize = 11,
                         Classes = { "mono", "faint" },
-                        [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(FeedEvent.Time)),
-                        VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top,
+                        [!TextBlock.TextProperty] = new Binding(nameof(FeedEvent.Time)),
+                        VerticalAlignment = VerticalAlignment.Top,
                     },
                     // ● indicator
-                    new Avalonia.Controls.Shapes.Ellipse {
+                    new Ellipse {
                         [Grid.ColumnProperty] = 1, Width = 9, Height = 9,
-                        Margin = new Avalonia.Thickness(0, 5, 13, 0),
-                        VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top,
-                        [!Avalonia.Controls.Shapes.Shape.FillProperty] =
-                            new Avalonia.Data.Binding(nameof(FeedEvent.DotBrushKey))
-                                { Converter = Converters.ResourceLookupConverter.Instance },
+                        Margin = new Thickness(0, 5, 13, 0),
+                        VerticalAlignment = VerticalAlignment.Top,
+                        [!Shape.FillProperty] =
+                            new Binding(nameof(FeedEvent.DotBrushKey))
+                                { Converter = ResourceLookupConverter.Instance },
                     },
                     new StackPanel {
                         [Grid.ColumnProperty] = 2,
@@ -61,15 +67,15 @@ public partial class PulseView : UserControl
                             new TextBlock {
                                 // The title stays on one line, while the description wraps within the
                                 // Star column's remaining width.
-                                FontSize = 12.5, FontWeight = Avalonia.Media.FontWeight.SemiBold,
-                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(FeedEvent.Title)),
-                                Foreground = this.FindResource("TextBrush") as Avalonia.Media.IBrush,
+                                FontSize = 12.5, FontWeight = FontWeight.SemiBold,
+                                [!TextBlock.TextProperty] = new Binding(nameof(FeedEvent.Title)),
+                                Foreground = this.FindResource("TextBrush") as IBrush,
                             },
                             new TextBlock {
-                                FontSize = 11.5, TextWrapping = Avalonia.Media.TextWrapping.Wrap,
-                                [!TextBlock.TextProperty] = new Avalonia.Data.Binding(nameof(FeedEvent.Description)),
-                                Foreground = this.FindResource("TextDimBrush") as Avalonia.Media.IBrush,
-                                Margin = new Avalonia.Thickness(0, 2, 0, 0),
+                                FontSize = 11.5, TextWrapping = TextWrapping.Wrap,
+                                [!TextBlock.TextProperty] = new Binding(nameof(FeedEvent.Description)),
+                                Foreground = this.FindResource("TextDimBrush") as IBrush,
+                                Margin = new Thickness(0, 2, 0, 0),
                             },
                         },
                     },
