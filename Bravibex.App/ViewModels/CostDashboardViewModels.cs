@@ -9,7 +9,7 @@ namespace Bravibex.App.ViewModels;
 /// <param name="Tooltip">The day's detail shown on hover.</param>
 public sealed record CostBar(
     string AxisLabel,
-    System.Collections.Generic.IReadOnlyList<CostSegment> Segments,
+    IReadOnlyList<CostSegment> Segments,
     string Tooltip);
 
 /// <summary>One stacked segment — its pixel height within the chart and the key of its brush.</summary>

@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
@@ -17,8 +18,7 @@ public sealed partial class CostsViewModel : PageViewModelBase, IDisposable
     /// All numbers and dates are formatted with the invariant culture, so output does not vary with
     /// the user's locale.
     /// </summary>
-    static readonly System.Globalization.CultureInfo _inv =
-        System.Globalization.CultureInfo.InvariantCulture;
+    static readonly CultureInfo _inv = CultureInfo.InvariantCulture;
 
     // Cycled over the top projects.
     static readonly string[] _palette =

@@ -3,7 +3,7 @@ namespace Bravibex.App.ViewModels;
 using System;
 using System.Collections.Generic;
 
-/// <summary>One point in the daily session-rhythm feed.</summary>
+/// <summary>One line of the Pulse page's live feed.</summary>
 /// <param name="Time">Local time of day.</param>
 /// <param name="DotBrushKey">Brush key of the timeline dot colour.</param>
 /// <param name="Title">Short event title.</param>
@@ -11,10 +11,10 @@ using System.Collections.Generic;
 public sealed record FeedEvent(string Time, string DotBrushKey, string Title, string Description);
 
 /// <summary>One bar in the friction ranking, plus the short explanation surfaced on hover.</summary>
-/// <param name="Label">Row label, for example a host on Windows.</param>
-/// <param name="Sub">Grey secondary line, for example the host application.</param>
-/// <param name="Fill">Bar fill, 0..1 relative to the largest share on Windows.</param>
-/// <param name="Baseline">Neutral Claude-wide baseline, 0..1, shown beside the Windows bar.</param>
+/// <param name="Label">Row label, for example "Shell failures".</param>
+/// <param name="Sub">Grey secondary line, for example "files edited 3+ times in a session".</param>
+/// <param name="Fill">Bar fill for this window, 0..1.</param>
+/// <param name="Baseline">Your own baseline, 0..1, shown as a tick beside the bar.</param>
 /// <param name="Value">Mono figure, for example "1,034 (6.0&#37;)".</param>
 /// <param name="Tag">Short tag shown beside the row.</param>
 /// <param name="TagClass">Tag tone: "amber", "teal", or "idle".</param>
@@ -52,7 +52,7 @@ public sealed record FrictionRow(
 /// <param name="Tip">Tooltip for this hour.</param>
 public sealed record HeatCell(double Intensity, string Tip);
 
-/// <summary>One day row (None, Light, Deep) of 24 hour cells in the session-rhythm heat map.</summary>
-/// <param name="Day">Day-class label.</param>
+/// <summary>One day-of-week row of 24 hour cells in the session-rhythm heat map.</summary>
+/// <param name="Day">Day label, "Mon" to "Sun".</param>
 /// <param name="Cells">24 hour cells, midnight to 23:00 local.</param>
 public sealed record HeatRow(string Day, IReadOnlyList<HeatCell> Cells);
